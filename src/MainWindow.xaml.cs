@@ -584,6 +584,60 @@ namespace ZalleTix
         }
 
         /// <summary>
+        /// Points the default connection (pszConnection zero) at the local proxy, or back to a
+        /// direct connection. InternetSetOption names no CharSet, so it binds InternetSetOptionA and
+        /// the option strings go in as ANSI. SETTINGS_CHANGED and REFRESH make running programs pick
+        /// the change up.
+        /// </summary>
+        private void SetSystemProxy(bool enable)
+        {
+            var options = new INTERNET_PER_CONN_OPTION[enable ? 3 : 1];
+            options[0].dwOption = INTERNET_PER_CONN_OptionEnum.INTERNET_PER_CONN_FLAGS;
+            options[0].Value.dwValue = (int)(enable
+                ? INTERNET_PER_CONN_FLAGS.PROXY_TYPE_DIRECT | INTERNET_PER_CONN_FLAGS.PROXY_TYPE_PROXY
+                : INTERNET_PER_CONN_FLAGS.PROXY_TYPE_DIRECT);
+            if (enable)
+            {
+                options[1].dwOption = INTERNET_PER_CONN_OptionEnum.INTERNET_PER_CONN_PROXY_SERVER;
+                options[1].Value.pszValue = Marshal.StringToHGlobalAnsi($"127.0.0.1:{ProxyPort}");
+                options[2].dwOption = INTERNET_PER_CONN_OptionEnum.INTERNET_PER_CONN_PROXY_BYPASS;
+                options[2].Value.pszValue = Marshal.StringToHGlobalAnsi("<local>");
+            }
+
+            int optionSize = Marshal.SizeOf<INTERNET_PER_CONN_OPTION>();
+            var list = new INTERNET_PER_CONN_OPTION_LIST
+            {
+                dwSize = Marshal.SizeOf<INTERNET_PER_CONN_OPTION_LIST>(),
+                pszConnection = IntPtr.Zero,
+                dwOptionCount = options.Length,
+                dwOptionError = 0,
+                pOptions = Marshal.AllocHGlobal(optionSize * options.Length)
+            };
+            IntPtr listPtr = Marshal.AllocHGlobal(list.dwSize);
+            try
+            {
+                for (int i = 0; i < options.Length; i++)
+                {
+                    Marshal.StructureToPtr(options[i], list.pOptions + i * optionSize, false);
+                }
+                Marshal.StructureToPtr(list, listPtr, false);
+                InternetSetOption(IntPtr.Zero, INTERNET_OPTION_PER_CONNECTION_OPTION, listPtr, list.dwSize);
+                InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
+                InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(listPtr);
+                Marshal.FreeHGlobal(list.pOptions);
+                // Only the proxy server and bypass options hold allocated strings.
+                for (int i = 1; i < options.Length; i++)
+                {
+                    Marshal.FreeHGlobal(options[i].Value.pszValue);
+                }
+            }
+        }
+
+        /// <summary>
         /// These layouts must match the WinINet native structures field for field, because they are
         /// marshalled by address.
         /// </summary>

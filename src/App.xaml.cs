@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalleTix
+{
+    public partial class App : Application
+    {
+    }
+}
