@@ -116,6 +116,7 @@ namespace ZalleTix
             SetStatus("Connecting...", "#f59e0b");
             LogConnection("Connecting...");
             RunScriptAsAdmin("talrimex-connect.ps1");
+            StartTokenTimerFromNow();
             LogConnection("Connect initiated");
         }
 
