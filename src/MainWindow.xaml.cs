@@ -242,7 +242,7 @@ namespace ZalleTix
             // Block known trackers/ads
             if (IsBlockedHost(host))
             {
-                LogBlocked(host);
+                Dispatcher.Invoke(() => LogBlocked(host));
                 e.Ok("Blocked by IxdeVan");
                 return;
             }
