@@ -249,13 +249,14 @@ namespace ZalleTix
         }
 
         /// <summary>
-        /// Matching is by substring, not by domain suffix. An entry such as "ads" or "track"
-        /// matches any host that contains it anywhere in its name.
+        /// Matching is by whole dot-separated labels. An entry matches a host that holds it as a
+        /// run of labels, so "ads" matches ads.example.com but not downloads.example.com, and
+        /// "doubleclick.net" matches its subdomains.
         /// </summary>
         private bool IsBlockedHost(string host)
         {
             if (string.IsNullOrEmpty(host)) return false;
-            if (_blocklist.Any(b => host.Contains(b, StringComparison.OrdinalIgnoreCase))) return true;
+            if (_blocklist.Any(b => $".{host}.".Contains($".{b}.", StringComparison.OrdinalIgnoreCase))) return true;
             return false;
         }
 
