@@ -353,7 +353,9 @@ namespace ZalleTix
                     return false;
                 }
                 var output = await proc.StandardOutput.ReadToEndAsync();
-                return output.Contains("Address:") && output.Contains("10.77.0.1");
+                // The server's own lines hold "Address:" and 10.77.0.1 even when the name fails, so
+                // the answer's "Name:" line is needed too.
+                return output.Contains("Name:") && output.Contains("Address:") && output.Contains("10.77.0.1");
             }
             catch
             {
