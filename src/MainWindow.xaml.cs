@@ -256,8 +256,7 @@ namespace ZalleTix
         private bool IsBlockedHost(string host)
         {
             if (string.IsNullOrEmpty(host)) return false;
-            if (_blocklist.Any(b => $".{host}.".Contains($".{b}.", StringComparison.OrdinalIgnoreCase))) return true;
-            return false;
+            return _blocklist.Any(b => $".{host}.".Contains($".{b}.", StringComparison.OrdinalIgnoreCase));
         }
 
         private void StartTrafficMonitor()
