@@ -79,7 +79,7 @@ namespace ZalleTix
                 }
                 catch (Exception ex)
                 {
-                    File.AppendAllText(@"C:\ProgramData\Talrimex\app-crash.log", ex + "\n");
+                    File.AppendAllText(Path.Combine(_logDir, "app-crash.log"), ex + "\n");
                     MessageBox.Show("IxdeVan failed to start.", "IxdeVan");
                 }
             };
